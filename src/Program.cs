@@ -319,12 +319,12 @@ namespace HPHASUtil
         public static string getProductLine()
         {
             string retVal = "";
-            ManagementObjectCollection searcher = wmiCall("wmi", "Select * from MS_SystemInformation");
-            if (searcher == null)
+            ManagementObjectCollection queryCollection = wmiCall("wmi", "Select * from MS_SystemInformation");
+            if (queryCollection == null)
             {
                 return retVal;
             }
-            foreach (ManagementObject result in searcher)
+            foreach (ManagementObject result in queryCollection)
             {
                 object family = result["SystemFamily"];
                 string familyText = family != null ? family.ToString() : "";
