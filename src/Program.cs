@@ -134,7 +134,6 @@ namespace HPHASUtil
             try
             {
                 string windir = Environment.GetEnvironmentVariable("WinDir");
-                string temp = Environment.GetEnvironmentVariable("Temp");
                 emptyFolder(new System.IO.DirectoryInfo("C:\\NPCHelp"));
                 System.IO.File.Delete(windir + "\\Help\\HelpConfig.xml");
                 System.IO.Directory.Delete("C:\\NPCHelp");
