@@ -487,8 +487,7 @@ namespace HPHASUtil
                 ObjectQuery objQuery = new ObjectQuery(query);
 
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, objQuery);
-                ManagementObjectCollection queryCollection = searcher.Get();
-                return queryCollection;
+                return searcher.Get();
             }
             catch
             {
