@@ -545,7 +545,7 @@ namespace HPHASUtil
                 {
                     if (!locale.Name.ToLower().Equals("scripts"))
                     {
-                        //delete d1s
+                        //delete h1s
                         string loc = locale.Name;
                         try
                         {
