@@ -499,9 +499,9 @@ namespace HPHASUtil
         {
             try
             {
-                RegistryKey rsKeyCulture;
-                rsKeyCulture = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\" + set64BitPath() + "MellaDor\\HPActiveSupport\\HPSF", true);
-                rsKeyCulture.SetValue("InitHelpUpdater", "1");
+                RegistryKey rsKeyHPSF;
+                rsKeyHPSF = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\" + set64BitPath() + "MellaDor\\HPActiveSupport\\HPSF", true);
+                rsKeyHPSF.SetValue("InitHelpUpdater", "1");
             }
             catch
             { }
